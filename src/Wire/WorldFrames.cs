@@ -1,0 +1,4 @@
+using System.Buffers;
+using System.Text.Json;
+
+namespace VelbeTec.Sdk.Wire;
