@@ -628,7 +628,7 @@ public static class WorldFrames
             body,
             members,
             Keys,
-            record: layout is null ? null : RecordWriterFor(layout, layouts));
+            records: layout is null ? null : RecordWriterFor(layout, layouts));
 
         // The body is built first because the header carries its length ahead of it.
         var full = new WireWriter(body.Length + 16);
@@ -727,7 +727,7 @@ public static class WorldFrames
                 ref reader,
                 json,
                 Keys,
-                record: RecordReaderFor(entityName, layout, layouts));
+                records: RecordReaderFor(entityName, layout, layouts));
             json.WriteEndObject();
         }
 

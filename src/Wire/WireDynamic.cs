@@ -80,8 +80,8 @@ public static class WireDynamic
     public static void WriteMembers(
         WireWriter writer,
         IReadOnlyList<JsonProperty> members,
-        WireKeyTable? keys,
-        RecordWriter? records)
+        WireKeyTable? keys = null,
+        RecordWriter? records = null)
     {
         writer.WriteVarint((ulong)members.Count);
         foreach (var member in members)
@@ -176,8 +176,8 @@ public static class WireDynamic
     public static void ReadMembers(
         ref WireReader reader,
         Utf8JsonWriter json,
-        WireKeyTable? keys,
-        RecordReader? records)
+        WireKeyTable? keys = null,
+        RecordReader? records = null)
     {
         // A count is capped before any loop runs, so a corrupt varint cannot make the reader spin
         // on a huge count.

@@ -11,6 +11,12 @@ public sealed class WireFormatException : Exception
     public WireFormatException(string message) : base(message) { }
 }
 
+/// <summary>Builds the exception the codecs throw on a malformed message.</summary>
+public static class WireFormat
+{
+    public static WireFormatException Error(string message) => new(message);
+}
+
 /// <summary>Appends protobuf wire primitives onto an <see cref="ArrayBufferWriter{T}"/>.</summary>
 public sealed class WireWriter
 {

@@ -134,3 +134,9 @@ internal sealed record UplinkDataChanges
     [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
     public string? Cursor { get; init; }
 }
+
+internal sealed record UplinkRoomPresence
+{
+    [JsonPropertyName("type")]
+    public string Type { get; init; } = "room_presence";
+}

@@ -91,6 +91,9 @@ internal sealed record UplinkChangesOutcome(
     string Cursor,
     string Error);
 
+/// <summary>Result of a data query: whether the row was found, the row, and an error.</summary>
+internal sealed record UplinkQueryOutcome(bool Found, JsonElement? Data, string? Error);
+
 /// <summary>Result of a data write as handed back to the caller.</summary>
 internal sealed record UplinkWriteOutcome(
     UplinkWriteStatus Status,
