@@ -64,8 +64,9 @@ namespace VelbeTec.Sdk.Rpc
                     break;
                 case Task task:
                     // A generic Task carries a value to read back. A plain Task completes with
-                    // null.
-                    if (task.GetType().IsGenericType)
+                    // null; the declared type decides, since an async Task method's task is
+                    // generic at run time.
+                    if (entry.Method.ReturnType.IsGenericType)
                     {
                         result = await UnwrapTaskAsync(task);
                     }
