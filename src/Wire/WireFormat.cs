@@ -12,7 +12,7 @@ public sealed class WireFormatException : Exception
 }
 
 /// <summary>Builds the exception the codecs throw on a malformed message.</summary>
-public static class WireFormat
+internal static class WireFormat
 {
     public static WireFormatException Error(string message) => new(message);
 }
