@@ -46,8 +46,9 @@ internal sealed class RetryPolicy
             try
             {
                 // Disposes the previous transient response before sending again, so only the most
-                // recent response stays open for the caller.
+                // recent response stays open for the caller, and a disposed one is never returned.
                 lastResponse?.Dispose();
+                lastResponse = null;
                 lastResponse = await send(ct);
                 // Any non-transient status, including 4xx errors, is returned at once for the
                 // caller to handle.
@@ -61,12 +62,22 @@ internal sealed class RetryPolicy
 
             // No sleep follows the final attempt; the loop ends and reports its result.
             if (attempt < _delays.Count)
-                await _sleep(_delays[attempt], ct);
+            {
+                try
+                {
+                    await _sleep(_delays[attempt], ct);
+                }
+                catch
+                {
+                    // A cancelled sleep ends the call, so the held transient response is released.
+                    lastResponse?.Dispose();
+                    throw;
+                }
+            }
         }
 
-        // A transient response wins over an exception. If an early attempt got a 503 and a later
-        // one threw a network error, the disposed 503 is not returned, but the most recently
-        // received response still is.
+        // The last attempt decides: its transient response is returned, or, if it threw, its
+        // exception is. An earlier 503 followed by a network error ends on the network error.
         if (lastResponse is not null)
             return lastResponse;
 
@@ -77,13 +88,15 @@ internal sealed class RetryPolicy
         => (int)status >= 500 || status == HttpStatusCode.RequestTimeout || status == HttpStatusCode.TooManyRequests;
 
     /// <summary>
-    /// A TaskCanceledException counts as transient only when its token is not cancelled, which
-    /// separates an HttpClient timeout from the caller cancelling.
+    /// A TaskCanceledException counts as transient when its token is not cancelled, or when it
+    /// wraps a TimeoutException, which separates an HttpClient timeout from the caller cancelling.
     /// </summary>
     internal static bool IsTransientException(Exception ex) => ex is HttpRequestException or IOException or
         System.Net.Sockets.SocketException
         or TaskCanceledException
-        // HttpClient wraps a timeout as TaskCanceledException("...timed out after ..."). A plain
-        // caller cancellation must not be retried.
-        { CancellationToken.IsCancellationRequested: false };
+        // HttpClient wraps a timeout as TaskCanceledException("...timed out after ...") around a
+        // TimeoutException, with its own already-cancelled token. A plain caller cancellation
+        // must not be retried.
+        { CancellationToken.IsCancellationRequested: false }
+        or TaskCanceledException { InnerException: TimeoutException };
 }

@@ -138,6 +138,19 @@ public class PlatformClientTests
             Client(_ => Reply(HttpStatusCode.BadRequest)).Client.CallFunctionAsync<Sum>("adder", new { }, null, CancellationToken.None));
     }
 
+    /// <summary>Never answers the first request, so HttpClient's own timeout ends it.</summary>
+    private sealed class StallsOnceHandler : HttpMessageHandler
+    {
+        private int _calls;
+
+        protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
+        {
+            if (++_calls == 1)
+                await Task.Delay(Timeout.Infinite, ct);
+            return Reply(HttpStatusCode.OK);
+        }
+    }
+
     private static (RetryPolicy Policy, List<TimeSpan> Slept) Retry(int delays)
     {
         var slept = new List<TimeSpan>();
@@ -183,6 +196,16 @@ public class PlatformClientTests
         var failing = await Assert.ThrowsAsync<IOException>(() =>
             Retry(1).Policy.ExecuteAsync(_ => throw new IOException($"reset {++attempts}"), CancellationToken.None));
         Assert.Equal(("reset 2", 2), (failing.Message, attempts));
+
+        // A transient status followed by a network error ends on the error, not on a disposed response.
+        attempts = 0;
+        await Assert.ThrowsAsync<HttpRequestException>(() => Retry(1).Policy.ExecuteAsync(_ => ++attempts == 1
+            ? Task.FromResult(Reply(HttpStatusCode.ServiceUnavailable))
+            : throw new HttpRequestException("refused"), CancellationToken.None));
+
+        using var timingOut = new HttpClient(new StallsOnceHandler()) { Timeout = TimeSpan.FromMilliseconds(50) };
+        var afterTimeout = await Retry(1).Policy.ExecuteAsync(ct => timingOut.GetAsync("https://api.test/", ct), CancellationToken.None);
+        Assert.Equal(HttpStatusCode.OK, afterTimeout.StatusCode);
 
         attempts = 0;
         using var cancelled = new CancellationTokenSource();
