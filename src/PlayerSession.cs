@@ -141,12 +141,15 @@ public sealed class PlayerSession : IAsyncDisposable
             return;
 
         _outbox.Writer.TryComplete();
+        // Without a caller token the handshake gets the operator close's bound, so a peer that
+        // never answers cannot hold the close (or DisposeAsync) open; the socket is then aborted.
+        using var bound = ct.CanBeCanceled ? null : new CancellationTokenSource(OperatorCloseHandshakeBound);
         try
         {
             if (_socket.State == WebSocketState.Open)
-                await _socket.CloseAsync(status, reason ?? "closed", ct);
+                await _socket.CloseAsync(status, reason ?? "closed", bound?.Token ?? ct);
             else if (_socket.State == WebSocketState.CloseReceived)
-                await _socket.CloseOutputAsync(status, reason ?? "closed", ct);
+                await _socket.CloseOutputAsync(status, reason ?? "closed", bound?.Token ?? ct);
         }
         catch
         {

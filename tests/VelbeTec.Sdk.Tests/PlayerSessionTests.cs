@@ -96,6 +96,14 @@ public class PlayerSessionTests
     }
 
     [Fact]
+    public async Task Dispose_ends_within_the_bound_when_the_peer_never_answers_the_close()
+    {
+        var (session, _, server) = await ConnectAsync();
+        await session.DisposeAsync().AsTask().WaitAsync(TimeSpan.FromSeconds(10));
+        Assert.NotEqual(WebSocketState.Open, server.State);
+    }
+
+    [Fact]
     public async Task An_operator_close_sends_a_policy_violation()
     {
         var (session, client, _) = await ConnectAsync();
