@@ -46,7 +46,7 @@ public static class WorldDatagrams
     /// when the datagram is too short.
     /// </summary>
     public static ReadOnlySpan<byte> SessionOf(ReadOnlySpan<byte> datagram) =>
-        datagram.Length < SessionIdLength + 18
+        datagram.Length < SessionIdLength + MacLength
             ? ReadOnlySpan<byte>.Empty
             : datagram[..SessionIdLength];
 }
