@@ -1,4 +1,0 @@
-using System.Buffers;
-using System.Text.Json;
-
-namespace VelbeTec.Sdk.Wire;
