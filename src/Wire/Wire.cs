@@ -54,11 +54,11 @@ public static class WireRecord
         }
 
         var envelope = new WireWriter(256);
-        // Byte 7 opens the envelope; Read rejects any envelope that starts with another byte.
-        envelope.WriteByte(7);
+        // The object tag opens the envelope; Read rejects one that starts with another byte.
+        envelope.WriteByte(WireDynamic.Object);
         WireDynamic.WriteMembers(envelope, extras);
         // The extras envelope rides a reserved wire id above the field range.
-        writer.WriteTag(536_870_911, WireType.LengthDelimited);
+        writer.WriteTag(WireLayout.ExtrasWireId, WireType.LengthDelimited);
         // With several unfit members, one envelope holds them all; Read accepts more than one
         // envelope and emits each one's members in turn.
         writer.WriteLengthPrefixed(envelope.WrittenSpan);
@@ -85,7 +85,7 @@ public static class WireRecord
             var start = reader.Position;
             // The reserved id is checked before the layout lookup, so a layout field that claims
             // the same id cannot take the extras.
-            if (id == 536_870_911)
+            if (id == WireLayout.ExtrasWireId)
             {
                 if (type != WireType.LengthDelimited)
                 {
@@ -161,7 +161,7 @@ public static class WireRecord
         foreach (var (at, length) in extraSpans)
         {
             var envelope = new WireReader(bytes.Slice(at, length));
-            if (envelope.ReadByte() != 7)
+            if (envelope.ReadByte() != WireDynamic.Object)
             {
                 throw WireFormat.Error("extras are an object");
             }
@@ -489,7 +489,7 @@ public static class WorldFrames
     /// channel — <c>state_sample</c> and <c>datagram_bind</c>. Every other
     /// world frame is reliable.</summary>
     public static bool TravelsUnreliably(string type) =>
-        type == "state_sample" || type == "datagram_bind";
+        type == StateSample || type == DatagramBind;
 
     /// <summary>
     /// The <c>type</c> of a world frame by its header alone,
@@ -583,7 +583,7 @@ public static class WorldFrames
             && entityValue.ValueKind == JsonValueKind.String
             ? entityValue.GetString()
             : null;
-        var sample = type == "state_sample";
+        var sample = type == StateSample;
         // An explicit seq argument wins; the frame's own seq is used only when the caller passed
         // 0.
         if (sample && seq == 0 && frame.TryGetProperty("seq", out var seqValue)
@@ -718,7 +718,7 @@ public static class WorldFrames
 
             // The seq is restored from the header only for state samples, because Encode only
             // moves it there for that type.
-            if (header.Type == "state_sample")
+            if (header.Type == StateSample)
             {
                 json.WriteNumber("seq", header.Seq);
             }
