@@ -5,12 +5,12 @@ namespace VelbeTec.Sdk.Wire;
 /// </summary>
 public interface IWireLayoutSource
 {
-    /// <summary>Returns the entity layout for <paramref name="name"/>.</summary>
-    WireLayout Entity(string name);
+    /// <summary>Returns the entity layout for <paramref name="name"/>, or null when there is none.</summary>
+    WireLayout? Entity(string name);
 
-    /// <summary>Returns the entity layout for the supplied numeric <c>wid</c>.</summary>
-    WireLayout EntityWithId(int wireId);
+    /// <summary>Returns the entity layout with wire id <paramref name="wireId"/>, or null when there is none.</summary>
+    WireLayout? EntityWithId(int wireId);
 
-    /// <summary>Returns the part layout for <paramref name="name"/>.</summary>
-    WireLayout Part(string name);
+    /// <summary>Returns the part layout for <paramref name="name"/>, or null when there is none.</summary>
+    WireLayout? Part(string name);
 }
