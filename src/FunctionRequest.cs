@@ -120,7 +120,7 @@ public sealed class FunctionRequest
         // dropped and each entry is trimmed. An absent or blank header gives an empty list, never
         // null.
         var providers = string.IsNullOrWhiteSpace(providersRaw)
-            ? (IReadOnlyList<string>)Array.Empty<string>()
+            ? Array.Empty<string>()
             : providersRaw.Split(
                 ',',
                 StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);

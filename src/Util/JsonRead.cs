@@ -53,7 +53,7 @@ namespace VelbeTec.Sdk.Util
             {
                 // Numbers outside int range or with a fraction, like 3.5, give null and are not
                 // truncated.
-                return value.TryGetInt32(out var asInt) ? asInt : (int?)null;
+                return value.TryGetInt32(out var asInt) ? asInt : null;
             }
 
             // Numeric strings such as "42" are accepted with invariant culture, which lets clients
