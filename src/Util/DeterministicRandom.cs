@@ -12,7 +12,7 @@ public static class DeterministicRandom
     {
         seed = NextSeed(seed);
         // The sign bit is masked off so the result stays between 0 and 1 inclusive.
-        return (seed & 0x7fffffff) / 2147483647.0f;
+        return (seed & int.MaxValue) / (float)int.MaxValue;
     }
 
     public static float Range(ref int seed, float min, float max) =>
