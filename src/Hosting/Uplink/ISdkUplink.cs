@@ -65,10 +65,8 @@ internal interface ISdkUplink
         // A conditional write cannot be expressed through the fire-and-forget lane, so it resolves
         // NotSent without sending anything rather than silently dropping the revision check.
         if (!string.IsNullOrEmpty(expectedRevision))
-            return Task.FromResult(new UplinkWriteOutcome(
-                UplinkWriteStatus.NotSent, null, null, null, false, null,
-                null, null, "expected_revision needs a deployment with the state " +
-                "authority enabled", null));
+            return Task.FromResult(UplinkWriteOutcome.NotSent(
+                "expected_revision needs a deployment with the state authority enabled"));
         // The write is sent unconditionally, but nothing comes back to confirm it, hence the
         // Unconfirmed outcome.
         TryWriteData(projectId, entity, op, id, data, actingPlayer);
